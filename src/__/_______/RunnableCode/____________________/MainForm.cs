@@ -390,7 +390,7 @@ namespace SerialStudioLike
             Panel metricsPanel = new Panel();
             metricsPanel.Dock = DockStyle.Top;
             metricsPanel.Padding = new Padding(12);
-            metricsPanel.Height = 150;
+            metricsPanel.Height = 176;
             rightSide.Controls.Add(metricsPanel, 0, 0);
 
             metricsPanel.Controls.Add(NewMetricCaption("当前值", 0));
@@ -459,7 +459,7 @@ namespace SerialStudioLike
             statusStrip = new StatusStrip();
             statusLabel = new ToolStripStatusLabel("未连接");
             statusStrip.Items.Add(statusLabel);
-            root.Controls.Add(statusStrip, 0, 1);
+            root.Controls.Add(statusStrip, 0, 2);
             statusStrip.BringToFront();
         }
 

@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO.Ports;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SerialStudioLike.Tests
+{
+    // Drives MainForm as Program runs it: the form is shown and its messages pumped on the test's thread,
+    // and its controls are reached through their fields.
+    internal sealed class FormDriver : IDisposable
+    {
+        // The program's side and the sensor's side of the socat pair that tests/run.sh makes.
+        public static readonly string ProgramPort = Environment.GetEnvironmentVariable("SERIAL_TEST_PORT") ?? "/dev/ttyACM9";
+        public static readonly string SensorPort = Environment.GetEnvironmentVariable("SERIAL_TEST_SENSOR") ?? "/tmp/serialstudio-sensor";
+
+        private readonly SerialPort sensor;
+
+        public FormDriver()
+        {
+            Application.EnableVisualStyles();
+            Form = new MainForm();
+            Form.Show();
+            Pump(200);
+            sensor = new SerialPort(SensorPort);
+        }
+
+        public MainForm Form { get; private set; }
+
+        public T Get<T>(string fieldName)
+        {
+            FieldInfo field = typeof(MainForm).GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic);
+            return (T)field.GetValue(Form);
+        }
+
+        public void Click(string buttonField)
+        {
+            Get<Button>(buttonField).PerformClick();
+            Pump(50);
+        }
+
+        public void Check(string checkField, bool isChecked)
+        {
+            Get<CheckBox>(checkField).Checked = isChecked;
+            Pump(20);
+        }
+
+        public void OpenPort()
+        {
+            Get<ComboBox>("portCombo").Text = ProgramPort;
+            Click("openButton");
+            Assert.True(Get<SerialPort>("serialPort").IsOpen);
+            sensor.Open();
+            sensor.DiscardInBuffer();
+        }
+
+        // Writes on the sensor's side, then pumps until the form has taken it in.
+        public void SensorWrite(string text)
+        {
+            sensor.Write(text);
+            Pump(300);
+        }
+
+        // Reads what has reached the sensor's side within the given time.
+        public string SensorRead(int milliseconds)
+        {
+            Pump(milliseconds);
+            return sensor.ReadExisting();
+        }
+
+        public bool PumpUntil(Func<bool> condition, int timeoutMilliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMilliseconds)
+                {
+                    return false;
+                }
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        public void Pump(int milliseconds)
+        {
+            PumpUntil(() => false, milliseconds);
+        }
+
+        public void Dispose()
+        {
+            if (sensor.IsOpen)
+            {
+                sensor.Close();
+            }
+            Form.Close();
+            Form.Dispose();
+            Pump(20);
+        }
+    }
+}
