@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO.Ports;
+using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -27,6 +29,7 @@ namespace SerialStudioLike.Tests
             Form.Show();
             Pump(200);
             sensor = new SerialPort(SensorPort);
+            sensor.Encoding = Encoding.GetEncoding(28591);
         }
 
         public MainForm Form { get; private set; }
@@ -52,8 +55,8 @@ namespace SerialStudioLike.Tests
         public void OpenPort()
         {
             Get<ComboBox>("portCombo").Text = ProgramPort;
-            Click("openButton");
-            Assert.True(Get<SerialPort>("serialPort").IsOpen);
+            string errorBox = WhenShown(box => box.Close(), () => Click("openButton"));
+            Assert.True(errorBox == null && Get<SerialPort>("serialPort").IsOpen, "the port did not open: " + errorBox);
             sensor.Open();
             sensor.DiscardInBuffer();
         }
@@ -69,7 +72,41 @@ namespace SerialStudioLike.Tests
         public string SensorRead(int milliseconds)
         {
             Pump(milliseconds);
-            return sensor.ReadExisting();
+            return sensor.BytesToRead > 0 ? sensor.ReadExisting() : string.Empty;
+        }
+
+        // Runs the trigger, which shows a modal box, and hands that box to the handler from a timer;
+        // returns the box's caption.
+        public string WhenShown(Action<Form> handler, Action trigger)
+        {
+            string caption = null;
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+            {
+                timer.Interval = 100;
+                timer.Tick += delegate
+                {
+                    Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open != Form && open.Visible);
+                    if (shown != null)
+                    {
+                        timer.Stop();
+                        caption = shown.Text;
+                        handler(shown);
+                    }
+                };
+                timer.Start();
+                trigger();
+            }
+            return caption;
+        }
+
+        // Fills Mono's save dialog with the given path and confirms it; returns the name the dialog offered.
+        public string SaveFileAs(Form dialog, string path)
+        {
+            ComboBox fileName = dialog.Controls.OfType<ComboBox>().Single(combo => combo.DropDownStyle == ComboBoxStyle.DropDown);
+            string offered = fileName.Text;
+            fileName.Text = path;
+            dialog.Controls.OfType<Button>().Single(button => button.Text == "Save").PerformClick();
+            return offered;
         }
 
         public bool PumpUntil(Func<bool> condition, int timeoutMilliseconds)

@@ -476,6 +476,10 @@ namespace SerialStudioLike
         private void ConfigureTimers()
         {
             uiTimer.Interval = 120;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                uiTimer.Tick += delegate { SerialPortOnDataReceived(serialPort, null); };
+            }
             uiTimer.Tick += delegate { FlushReceiveQueue(); };
 
             autoSendTimer.Interval = (int)intervalBox.Value;
@@ -526,7 +530,10 @@ namespace SerialStudioLike
                 serialPort.Parity = (Parity)Enum.Parse(typeof(Parity), parityCombo.Text, true);
                 serialPort.DtrEnable = dtrCheck.Checked;
                 serialPort.RtsEnable = rtsCheck.Checked;
-                serialPort.NewLine = GetNewlineText();
+                if (GetNewlineText().Length > 0)
+                {
+                    serialPort.NewLine = GetNewlineText();
+                }
                 serialPort.Open();
                 uiTimer.Start();
                 SetStatus("已连接: " + serialPort.PortName);
@@ -941,7 +948,6 @@ namespace SerialStudioLike
                 currentValueLabel.Text,
                 t90DisplayText,
                 resp);
-            statusLabel.Text = serialPort.IsOpen ? "串口已打开: " + serialPort.PortName : "未连接";
         }
 
         private void FlushPendingUiUpdates(bool force)
