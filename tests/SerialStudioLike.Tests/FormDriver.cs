@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
@@ -65,6 +67,20 @@ namespace SerialStudioLike.Tests
         public void SensorWrite(string text)
         {
             sensor.Write(text);
+            Pump(300);
+        }
+
+        // Writes one sensor reading line for each value, 20 a second, as the sensor does.
+        public void SensorWriteReadings(IEnumerable<double> values)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            int written = 0;
+            foreach (double value in values)
+            {
+                sensor.Write(string.Format(CultureInfo.InvariantCulture, " z {0:00000}\r\n", value));
+                written++;
+                PumpUntil(() => watch.Elapsed.TotalSeconds >= written * Waveform.SampleSeconds, 1000);
+            }
             Pump(300);
         }
 
