@@ -10,6 +10,6 @@ gcc -shared -fPIC -o stubs/sensor/build/tiocm_preload.so stubs/sensor/tiocm_prel
 socat pty,raw,echo=0,link="$SERIAL_TEST_PORT" pty,raw,echo=0,link="$SERIAL_TEST_SENSOR" &
 socat_pid=$!
 trap 'kill $socat_pid' EXIT
-while [ ! -e "$SERIAL_TEST_SENSOR" ]; do sleep 0.1; done
+while [ ! -e "$SERIAL_TEST_SENSOR" ]; do kill -0 $socat_pid; sleep 0.1; done
 LD_PRELOAD="$PWD/stubs/sensor/build/tiocm_preload.so" xvfb-run -a -s "-screen 0 1920x1080x24" \
     dotnet test tests/SerialStudioLike.Tests "$@"
