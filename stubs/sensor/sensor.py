@@ -9,6 +9,7 @@ import math
 import os
 import random
 import select
+import signal
 import subprocess
 import sys
 import tempfile
@@ -24,6 +25,7 @@ def main():
     port = sys.argv[1] if len(sys.argv) > 1 else "/dev/ttyACM0"
     breaths_per_minute = float(sys.argv[2]) if len(sys.argv) > 2 else 15.0
     sensor_side = os.path.join(tempfile.mkdtemp(), "sensor")
+    signal.signal(signal.SIGTERM, lambda signum, frame: sys.exit(0))
     socat = subprocess.Popen(["socat", "pty,raw,echo=0,link=" + port, "pty,raw,echo=0,link=" + sensor_side])
     try:
         while not os.path.exists(sensor_side):
