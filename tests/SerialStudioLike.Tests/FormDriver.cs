@@ -84,6 +84,15 @@ namespace SerialStudioLike.Tests
             Pump(300);
         }
 
+        // Queues a chunk as the port's receive handler does, received at the given time; the form's timer takes it in.
+        public void QueueReceived(string text, DateTime time)
+        {
+            object queue = Get<object>("receiveQueue");
+            Type chunkType = typeof(MainForm).GetNestedType("ReceivedChunk", BindingFlags.NonPublic);
+            object chunk = Activator.CreateInstance(chunkType, Encoding.ASCII.GetBytes(text), time);
+            queue.GetType().GetMethod("Enqueue").Invoke(queue, new object[] { chunk });
+        }
+
         // Reads what has reached the sensor's side within the given time.
         public string SensorRead(int milliseconds)
         {

@@ -21,16 +21,18 @@ namespace SerialStudioLike.Tests
                 driver.SensorWrite(" Z 00450 z 00412\r\n");
                 driver.SensorWrite("z:01234\r\n");
                 driver.SensorWrite("Z=12345\r\n");
+                driver.SensorWrite(" z 5432");
+                driver.SensorWrite("1\r\n");
                 driver.SensorWrite("777\r\n");
                 driver.SensorWrite("no value\r\n");
-                Assert.Equal(new double[] { 450, 412, 1234, 12345, 777 }, series.Points.Select(point => point.YValues[0]));
+                Assert.Equal(new double[] { 450, 412, 1234, 12345, 54321, 777 }, series.Points.Select(point => point.YValues[0]));
                 Assert.Equal("777", driver.Get<Label>("currentValueLabel").Text);
                 Assert.Equal(new object[] { "no value", "777" }, driver.Get<ListBox>("frameList").Items.Cast<object>());
                 Assert.Equal("最新数据: no value", driver.Get<Label>("latestFrameLabel").Text);
 
                 driver.Check("extractValueCheck", false);
                 driver.SensorWrite("z 00999\r\n");
-                Assert.Equal(5, series.Points.Count);
+                Assert.Equal(6, series.Points.Count);
                 Assert.Equal("777", driver.Get<Label>("currentValueLabel").Text);
             }
         }
@@ -85,6 +87,16 @@ namespace SerialStudioLike.Tests
 
                 driver.SensorWriteReadings(Enumerable.Repeat(4200.0, 10));
                 Assert.Equal(t90Text, t90Label.Text);
+
+                // Readings taken in by one timer tick keep the times they were received at.
+                DateTime received = DateTime.Now;
+                double[] readings = { 400, 400, 400, 400, 400, 400, 3500, 3700, 3900, 4000, 4000, 4000, 4000, 4000, 4000 };
+                for (int i = 0; i < readings.Length; i++)
+                {
+                    driver.QueueReceived(string.Format(CultureInfo.InvariantCulture, " z {0:00000}\r\n", readings[i]), received.AddMilliseconds(50 * i));
+                }
+                driver.Pump(300);
+                Assert.Equal("T90: 50 ms", t90Label.Text);
             }
         }
 

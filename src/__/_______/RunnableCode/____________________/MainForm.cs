@@ -31,6 +31,7 @@ namespace SerialStudioLike
         private int maxChartPoints;
         private const int BufferedValueTailLength = 16;
         private double? previousNumericValue;
+        private DateTime valueReceivedTime;
 
         private ComboBox portCombo;
         private ComboBox baudCombo;
@@ -627,21 +628,18 @@ namespace SerialStudioLike
                 if (extractValueCheck.Checked)
                 {
                     textFrameBuffer.Append(text);
+                    valueReceivedTime = chunk.Time;
+                    int processed = ProcessBufferedZValues();
+                    if (processed < MaxParsedValuesPerFlush)
+                    {
+                        ProcessBufferedFrames(MaxParsedValuesPerFlush - processed);
+                    }
                 }
             }
 
             AppendReceiveText(receiveBuilder);
             TrimLogs();
             statsDirty = true;
-
-            if (extractValueCheck.Checked)
-            {
-                int processed = ProcessBufferedZValues();
-                if (processed < MaxParsedValuesPerFlush)
-                {
-                    ProcessBufferedFrames(MaxParsedValuesPerFlush - processed);
-                }
-            }
             FlushPendingUiUpdates(false);
         }
 
@@ -755,10 +753,10 @@ namespace SerialStudioLike
             }
 
             currentValueLabel.Text = valueText;
-            UpdateT90Value(numeric, DateTime.Now);
+            UpdateT90Value(numeric, valueReceivedTime);
             if (rrEnabledCheck.Checked)
             {
-                respiratoryRateTracker.AddSample(DateTime.Now, numeric, (double)rrMinAmplitudeBox.Value, (int)rrMinIntervalBox.Value, (int)rrWindowBox.Value);
+                respiratoryRateTracker.AddSample(valueReceivedTime, numeric, (double)rrMinAmplitudeBox.Value, (int)rrMinIntervalBox.Value, (int)rrWindowBox.Value);
             }
             else
             {
@@ -1348,7 +1346,7 @@ namespace SerialStudioLike
                 int digitLength = j - start;
                 if (digitLength >= 4 && digitLength <= 6)
                 {
-                    if (j >= buffer.Length || !char.IsDigit(buffer[j]))
+                    if (j < buffer.Length && !char.IsDigit(buffer[j]))
                     {
                         numericValue = buffer.ToString(start, digitLength);
                         removeLength = j;
