@@ -23,16 +23,17 @@ namespace SerialStudioLike.Tests
                 driver.SensorWrite("Z=12345\r\n");
                 driver.SensorWrite(" z 5432");
                 driver.SensorWrite("1\r\n");
+                driver.SensorWrite("888\r\nsensor warming up\r\n");
                 driver.SensorWrite("777\r\n");
                 driver.SensorWrite("no value\r\n");
-                Assert.Equal(new double[] { 450, 412, 1234, 12345, 54321, 777 }, series.Points.Select(point => point.YValues[0]));
+                Assert.Equal(new double[] { 450, 412, 1234, 12345, 54321, 888, 777 }, series.Points.Select(point => point.YValues[0]));
                 Assert.Equal("777", driver.Get<Label>("currentValueLabel").Text);
-                Assert.Equal(new object[] { "no value", "777" }, driver.Get<ListBox>("frameList").Items.Cast<object>());
+                Assert.Equal(new object[] { "no value", "777", "sensor warming up", "888" }, driver.Get<ListBox>("frameList").Items.Cast<object>());
                 Assert.Equal("最新数据: no value", driver.Get<Label>("latestFrameLabel").Text);
 
                 driver.Check("extractValueCheck", false);
                 driver.SensorWrite("z 00999\r\n");
-                Assert.Equal(6, series.Points.Count);
+                Assert.Equal(7, series.Points.Count);
                 Assert.Equal("777", driver.Get<Label>("currentValueLabel").Text);
             }
         }

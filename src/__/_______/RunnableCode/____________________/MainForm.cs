@@ -702,7 +702,7 @@ namespace SerialStudioLike
                 int consumeLength;
                 if (!TryExtractZValueFromBuffer(textFrameBuffer, out currentZValue, out consumeLength))
                 {
-                    if (textFrameBuffer.Length > 16)
+                    if (FindFrameEnd(textFrameBuffer) < 0 && textFrameBuffer.Length > 16)
                     {
                         textFrameBuffer.Remove(0, textFrameBuffer.Length - 16);
                     }
