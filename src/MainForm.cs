@@ -681,9 +681,9 @@ namespace SerialStudioLike
                     int sep = FindFrameEnd(textFrameBuffer);
                     if (sep < 0)
                     {
-                        if (textFrameBuffer.Length > 16)
+                        if (textFrameBuffer.Length > BufferedValueTailLength)
                         {
-                            textFrameBuffer.Remove(0, textFrameBuffer.Length - 16);
+                            textFrameBuffer.Remove(0, textFrameBuffer.Length - BufferedValueTailLength);
                         }
                         break;
                     }
@@ -702,9 +702,9 @@ namespace SerialStudioLike
                 int consumeLength;
                 if (!TryExtractZValueFromBuffer(textFrameBuffer, out currentZValue, out consumeLength))
                 {
-                    if (FindFrameEnd(textFrameBuffer) < 0 && textFrameBuffer.Length > 16)
+                    if (FindFrameEnd(textFrameBuffer) < 0 && textFrameBuffer.Length > BufferedValueTailLength)
                     {
-                        textFrameBuffer.Remove(0, textFrameBuffer.Length - 16);
+                        textFrameBuffer.Remove(0, textFrameBuffer.Length - BufferedValueTailLength);
                     }
                     break;
                 }
